@@ -8,3 +8,4 @@ public enum DownloadStatus { Queued, Connecting, Downloading, Paused, Completed,
 public enum DownloadKind { File, Hls }
 public enum ScanResult { None, Clean, Threat, Failed }
 public enum ExtractResult { None, Done, Password, Failed, NeedsTool }
+public enum DownloadErrorKind { None, Network, Timeout, ServerError, NotFound, AccessDenied, HttpError }

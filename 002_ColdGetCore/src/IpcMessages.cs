@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace ColdGet.Core;
 
 public sealed class IpcRequest
@@ -93,3 +95,13 @@ public static class IpcRules
         };
     }
 }
+
+/// <summary>
+/// The wire form of both messages: camelCase names, and nulls left out so an unset value stays
+/// unstated.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(IpcRequest))]
+[JsonSerializable(typeof(IpcReply))]
+public partial class IpcJson : JsonSerializerContext { }

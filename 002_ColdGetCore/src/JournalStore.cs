@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace ColdGet.Core;
 
@@ -60,3 +61,11 @@ public sealed class JournalStore
         return list;
     }
 }
+
+/// <summary>
+/// The journal file form. Enums stay numbers, which is why their members must keep their order.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(DownloadJournal))]
+public partial class JournalJson : JsonSerializerContext { }
