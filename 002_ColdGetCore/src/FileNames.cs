@@ -6,7 +6,7 @@ namespace ColdGet.Core;
 public static class FileNames
 {
     /// <summary>Used when neither the headers nor the address give a usable name.</summary>
-    public const string Fallback = "download";
+    private const string Fallback = "download";
 
     /// <summary>
     /// The Content-Disposition name (filename* before filename), else the last segment of the
