@@ -51,8 +51,8 @@ public static class Probe
             if (!resp.IsSuccessStatusCode)
             {
                 // The shared status map decides, so the probe and a download agree on the same status.
-                var dml = DownloadException.FromStatus(resp.StatusCode);
-                return new ProbeResult(false, final.ToString(), "", -1, false, null, dml.Kind, (int)resp.StatusCode, dml.Message);
+                var error = DownloadException.FromStatus(resp.StatusCode);
+                return new ProbeResult(false, final.ToString(), "", -1, false, null, error.Kind, (int)resp.StatusCode, error.Message);
             }
 
             var resume = false;
