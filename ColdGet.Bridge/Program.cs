@@ -49,7 +49,6 @@ public static class Program
             // stays null when the JSON could not be parsed.
             reply.Id ??= id;
             await WriteMessageAsync(stdout, JsonSerializer.Serialize(reply, IpcJson.Default.IpcReply)).ConfigureAwait(false);
-            id = null;
         }
     }
 
