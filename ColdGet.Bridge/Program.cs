@@ -140,7 +140,7 @@ public static class Program
         {
             using var key = Registry.CurrentUser.OpenSubKey(@"Software\AlteTix\ColdGet");
             // Only a non-zero integer value counts. A string value such as "1" reads as false.
-            return key?.GetValue("LaunchForDownloads") is int v && v != 0;
+            return key?.GetValue(IpcRules.LaunchValue) is int v && v != 0;
         }
         catch { return false; }
     }
