@@ -27,4 +27,4 @@ public sealed record DownloadSnapshot(
 
     public DownloadKind Kind { get; init; }
     public bool Converting { get; init; }
-};
+}
